@@ -1,0 +1,9 @@
+using CEFBrowserProcess.API.sync.common;
+
+namespace CEFBrowserProcess.API.sync.@extension.io
+{
+    public class ReadFileResultExtensionIO : BaseResult
+    {
+        public string content { get; set; }
+    }
+}

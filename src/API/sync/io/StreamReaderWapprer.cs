@@ -1,0 +1,26 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Text;
+
+namespace CEFBrowserProcess.API.sync.io
+{
+    internal class StreamReaderWapprer : StreamReader
+    {
+        public StreamReaderWapprer(Stream stream) : base(stream) { }
+        public StreamReaderWapprer(Stream stream, Encoding encoding) : base(stream, encoding) { }
+
+        private static Type _baseType = typeof(StreamReader);
+        private const BindingFlags KbindingFlags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly | BindingFlags.GetField;
+        public int Position
+        {
+            get
+            {
+                int _charPos = (int)_baseType.InvokeMember("charPos", KbindingFlags, null, this, null);
+                int _charLen = (int)_baseType.InvokeMember("charLen", KbindingFlags, null, this, null);
+                int _pos = (int)BaseStream.Position - _charLen + _charPos;
+                return _pos;
+            }
+        }
+    }
+}
