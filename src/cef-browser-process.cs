@@ -416,7 +416,7 @@ namespace CEFBrowserProcess
             {
                 if (info == null)
                     return;
-                ObsoleteMessage = Helpers.GetObsoleteMessage(info, m_EventName);
+                ObsoleteMessage = V8.Helpers.GetObsoleteMessage(info, m_EventName);
                 return;
             }
             catch { }

@@ -20,7 +20,6 @@ namespace CEFBrowserProcess.API
         {
             _syncApiHandler = new List<ISyncApiHandler>();
             _syncApiHandler.Add(new sync.windows.FunctionsHandler());
-            _syncApiHandler.Add(new sync.windows.win32.FunctionsHandler());
             _syncApiHandler.Add(new sync.extension.io.FunctionsHandler());
             _syncApiHandler.Add(new sync.web.FunctionsHandler());
         }
@@ -34,7 +33,7 @@ namespace CEFBrowserProcess.API
 
             foreach (var apiHandler in _syncApiHandler)
             {
-                if (apiHandler.Execute(context, frame, fullFunctionName, fullFunctionNameHashCode, obj, arguments, out returnValue))
+                if (apiHandler.Execute(context, frame, fullFunctionName, fullFunctionNameHashCode, obj, arguments, ref returnValue))
                 {
                     return true;
                 }

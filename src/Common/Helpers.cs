@@ -13,7 +13,7 @@ namespace CEFBrowserProcess.Common
     /// <summary>
     /// Helpers Common class
     /// </summary>
-    public class Helpers
+    public static class Helpers
     {
 
         /// <summary>
@@ -22,7 +22,7 @@ namespace CEFBrowserProcess.Common
         /// <typeparam name="T">Type to check if contains Attribute T</typeparam>
         /// <param name="eventInfo">Metadata information of the passed Type</param>
         /// <returns>True if Type contains Attribute T, False if not</returns>
-        public static bool HasAttribute<T>(EventInfo eventInfo) where T : System.Attribute
+        public static bool HasAttribute<T>(this EventInfo eventInfo) where T : System.Attribute
         {
            // Returns false when the lookup throws. That includes more than one T applied to the
            // event.
@@ -41,7 +41,7 @@ namespace CEFBrowserProcess.Common
         /// <typeparam name="T">Type to check if contains Attribute T</typeparam>
         /// <param name="memberInfo">Metadata information of the passed Type</param>
         /// <returns>True if Type contains Attribute T, False if not</returns>
-        public static bool HasAttribute<T>(MemberInfo memberInfo) where T : System.Attribute
+        public static bool HasAttribute<T>(this MemberInfo memberInfo) where T : System.Attribute
         {
             // Inherited attributes count too. If several T attributes are applied, the lookup
             // throws AmbiguousMatchException and this returns false.

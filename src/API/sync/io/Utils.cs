@@ -7,7 +7,7 @@ using System.Security.Principal;
 
 namespace CEFBrowserProcess.API.sync.io
 {
-    internal class Utils
+    internal static class Utils
     {
         public static void AddWriteAccessToFile(string serverLogPath)
         {
@@ -64,7 +64,7 @@ namespace CEFBrowserProcess.API.sync.io
             }
         }
 
-        internal static bool ParseEncoding(string encodingStr, ref encoding encoding)
+        internal static bool ParseEncoding(this string encodingStr, ref encoding encoding)
         {
             if (string.IsNullOrEmpty(encodingStr))
             {
@@ -82,7 +82,7 @@ namespace CEFBrowserProcess.API.sync.io
         /// <summary>
         /// returning encoding object of a given encoding value
         /// </summary>
-        internal static Encoding CovertEncoder(encoding encoding)
+        internal static Encoding CovertEncoder(this encoding encoding)
         {
             switch (encoding)
             {
