@@ -1,5 +1,4 @@
 using Ixnevia.Cef;
-using Ixnevia.ODK.Common.Support.Discord;
 using Xilium.CefGlue;
 using System;
 using System.Reflection;

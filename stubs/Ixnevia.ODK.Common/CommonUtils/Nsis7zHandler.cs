@@ -14,8 +14,8 @@ namespace IxneVia.Client.CommonUtils
         /// <summary>
         /// Extracts every entry of the archive, with its folders, into the folder (created when
         /// missing; existing files are overwritten). A missing or unreadable archive throws, and so
-        /// does a damaged one (InvalidDataException when a file's CRC does not match, or an entry
-        /// would land outside the folder).
+        /// does a damaged one (InvalidDataException when a file's CRC does not match, and the
+        /// file is removed, or when an entry would land outside the folder).
         /// </summary>
         public static void Extract(string file, string folder)
         {
@@ -49,6 +49,7 @@ namespace IxneVia.Client.CommonUtils
                     // the archive records 0 when it has no CRC for the entry
                     if (entry.Crc != 0 && crc != (uint)entry.Crc)
                     {
+                        File.Delete(target);
                         throw new InvalidDataException("CRC mismatch, the archive is damaged: " + entry.Key);
                     }
                 }

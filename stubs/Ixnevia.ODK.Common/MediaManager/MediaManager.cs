@@ -20,11 +20,13 @@ namespace Ixnevia.Ixnevia.ODK.Common
         private static readonly List<WeakReference<MediaManager>> s_Instances = new List<WeakReference<MediaManager>>();
         private readonly ICallbackInvoker m_Invoker;
 
-        /// <summary>initData is the API's settings as JSON text (from --ow-dynamic).</summary>
+        /// <summary>
+        /// initData is the API's settings as JSON text (from --ow-dynamic); the stand-in has no
+        /// device to set up with them.
+        /// </summary>
         public MediaManager(string initData, ICallbackInvoker invoker)
         {
             m_Invoker = invoker;
-            InitData = initData;
             lock (s_Instances)
             {
                 s_Instances.Add(new WeakReference<MediaManager>(this));
@@ -33,8 +35,6 @@ namespace Ixnevia.Ixnevia.ODK.Common
 
         /// <summary>Raised with an array of the arguments of each MediaCallback message.</summary>
         public event Action<object> onMediaEvent;
-
-        internal string InitData { get; }
 
         /// <summary>
         /// Hands the message's arguments to every live instance and returns how many there are.

@@ -1,4 +1,3 @@
-using CEFBrowserProcess.API.async.io;
 using CEFBrowserProcess.API.sync.common;
 using CEFBrowserProcess.API.sync.io.enums;
 using CEFBrowserProcess.CEF;

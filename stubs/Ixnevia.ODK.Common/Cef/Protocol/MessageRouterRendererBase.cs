@@ -1,6 +1,6 @@
-// Replacement of the client's Ixnevia.Cef.Common.Protocol library type MessageRouterRendererBase: the
-// renderer's router of browser-process messages (the client's own library, not in this
-// repository).
+// Replacement of the client's Ixnevia.Cef.Common.Protocol library type
+// MessageRouterRendererBase: the renderer's router of browser-process messages (the client's own
+// library, not in this repository).
 using System;
 using System.Collections.Generic;
 using System.Linq;
