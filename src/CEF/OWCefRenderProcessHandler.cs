@@ -286,7 +286,7 @@ namespace CEFBrowserProcess.CEF
             s_BrowserInfo?.Browsers?.ForEach(b =>
             {
                 // skip espicial frame if it's from the same browser, just sent it
-                if (b.Browser == browser)
+                if (b.Browser.IsSame(browser))
                 {
                     return;
                 }

@@ -128,6 +128,7 @@ namespace CEFBrowserProcess.CEF
                                                 }
                                                 break;
 
+                                            case BrowserMessage.MediaCallback:
                                             case BrowserMessage.GetCurrentUser:
                                                 {
                                                     using (var result = CefFunc.GetAndConvertCefArg(arguments, 1, null))

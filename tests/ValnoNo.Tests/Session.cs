@@ -38,10 +38,10 @@ namespace ValnoNo.Tests
             return this;
         }
 
-        public static Session App(string uid, int permissions = 0, string extra = "")
+        public static Session App(string uid, int permissions = 0, int internalApi = 0, string extra = "")
         {
             return new Session().Open($"ixnevia-extension://{uid}/index.html",
-                $"{{\"uid\":\"{uid}\",\"permissions\":{permissions},\"internal-api\":0{extra}}}");
+                $"{{\"uid\":\"{uid}\",\"permissions\":{permissions},\"internal-api\":{internalApi}{extra}}}");
         }
 
         /// <summary>
@@ -58,16 +58,24 @@ namespace ValnoNo.Tests
         /// <summary>
         /// Calls the page function at path; gives the lines printed by the call.
         /// </summary>
-        public string[] Call(string path, string argsJson = "[]")
+        public string[] Call(string path, string argsJson = "[]", string frame = null)
         {
-            Host.Call(Frame, path, argsJson);
+            Host.Call(frame ?? Frame, path, argsJson);
             return Take();
         }
 
-        public JToken Get(string path)
+        public JToken Get(string path, string frame = null)
         {
-            Host.Get(Frame, path);
+            Host.Get(frame ?? Frame, path);
             return JToken.Parse(Take().Last(l => l.StartsWith("value " + path + " ")).Substring(("value " + path + " ").Length));
+        }
+
+        /// <summary>
+        /// Whether the page sees a value at path.
+        /// </summary>
+        public bool Has(string path, string frame = null)
+        {
+            return (Get(path, frame) as JValue)?.Value as string != "undefined";
         }
 
         public static JToken Json(string line, string prefix)
