@@ -16,8 +16,8 @@ namespace CEFBrowserProcess.API.sync.io
         {
             get
             {
-                int _charPos = (int)_baseType.InvokeMember("charPos", KbindingFlags, null, this, null);
-                int _charLen = (int)_baseType.InvokeMember("charLen", KbindingFlags, null, this, null);
+                int _charPos = (int)(_baseType.GetField("charPos", KbindingFlags) ?? _baseType.GetField("_charPos", KbindingFlags)).GetValue(this);
+                int _charLen = (int)(_baseType.GetField("charLen", KbindingFlags) ?? _baseType.GetField("_charLen", KbindingFlags)).GetValue(this);
                 int _pos = (int)BaseStream.Position - _charLen + _charPos;
                 return _pos;
             }
