@@ -166,7 +166,7 @@ namespace CEFBrowserProcess.API.sync.io
                         MemoryController.PerformGCCollect(fileStream.Length > k10MB ? 0 : MemoryController.kGCCollectMinInterval, false);
                     }
                     else
-                        lastPosition = streamReader.BaseStream.Seek(0, SeekOrigin.End);
+                        startPos = lastPosition = streamReader.BaseStream.Seek(0, SeekOrigin.End);
 
                     long lastGC = 0;
                     while (!IsCanceled)
