@@ -16,6 +16,8 @@ namespace Xilium.CefGlue
     /// Drives a render process handler on the calling thread, which becomes the renderer thread.
     /// Input lines: {"do":"browser"|"load"|"call"|"get"|"message"|"throw"|"release"|"destroy"|"wait", ...}.
     /// Output lines: send, js, callback, return, exception, value.
+    /// A path of call or get that starts with "$cb" reads the arguments that page function cb got
+    /// last, e.g. "$cb.0.sample.describe".
     /// </summary>
     public sealed class CefHostSession
     {
@@ -300,8 +302,16 @@ namespace Xilium.CefGlue
         /// <summary>Reads the dotted path from the global object, as page script would; an error text or null.</summary>
         private static string Resolve(V8ContextData context, string path, out CefV8Value holder, out CefV8Value value)
         {
+            var keys = (path ?? "").Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             holder = value = new CefV8Value(context.Global);
-            foreach (var key in (path ?? "").Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
+            // "$cb" is the list of arguments that the page function cb got last, as page script keeps them.
+            V8Data arguments = null;
+            var kept = keys.Length > 0 && keys[0].StartsWith("$") && context.PageArguments.TryGetValue(keys[0].Substring(1), out arguments);
+            if (kept)
+            {
+                holder = value = new CefV8Value(arguments);
+            }
+            foreach (var key in keys.Skip(kept ? 1 : 0))
             {
                 if (!value.IsObject)
                 {
@@ -337,7 +347,7 @@ namespace Xilium.CefGlue
                         var name = (string)o["$fn"];
                         if (!context.PageFunctions.TryGetValue(name, out var function))
                         {
-                            function = context.PageFunctions[name] = new V8Data(V8Kind.Function, null, context) { Name = name, Handler = new PageFunction(this) };
+                            function = context.PageFunctions[name] = new V8Data(V8Kind.Function, null, context) { Name = name, Handler = new PageFunction(this, context) };
                         }
                         return function;
                     }
@@ -394,19 +404,24 @@ namespace Xilium.CefGlue
             return result;
         }
 
-        /// <summary>A function of page script: prints its arguments when called.</summary>
+        /// <summary>A function of page script: prints its arguments when called and keeps them for "$name" paths.</summary>
         private sealed class PageFunction : CefV8Handler
         {
             private readonly CefHostSession m_session;
+            private readonly V8ContextData m_context;
 
-            public PageFunction(CefHostSession session)
+            public PageFunction(CefHostSession session, V8ContextData context)
             {
                 m_session = session;
+                m_context = context;
             }
 
             protected internal override bool Execute(string name, CefV8Value obj, CefV8Value[] arguments, out CefV8Value returnValue, out string exception)
             {
                 m_session.Print("callback " + name + " " + new JArray(arguments.Select(a => ToJson(a, new HashSet<V8Data>()))).ToString(Formatting.None));
+                var kept = new V8Data(V8Kind.Array, null, m_context);
+                kept.Items.AddRange(arguments.Select(a => a.m_data));
+                m_context.PageArguments[name] = kept;
                 returnValue = null;
                 exception = null;
                 return true;

@@ -15,6 +15,7 @@ namespace Xilium.CefGlue
         public readonly FrameData Frame;
         public readonly V8Data Global;
         public readonly Dictionary<string, V8Data> PageFunctions = new Dictionary<string, V8Data>();
+        public readonly Dictionary<string, V8Data> PageArguments = new Dictionary<string, V8Data>();
         public bool Live = true;
 
         public V8ContextData(FrameData frame)
