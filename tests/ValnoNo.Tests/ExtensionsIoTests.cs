@@ -61,7 +61,7 @@ namespace ValnoNo.Tests
             // The first browser with a uid sets the media folders of the process: start as the first.
             RendererExtensionUtils.UID = null;
             var uid = "media" + Guid.NewGuid().ToString("N");
-            var session = Session.App(uid, 0, $",\"video-folder\":{JsonConvert.ToString(Path.Combine(m_Dir, "videos"))},\"screenshot-folder\":{JsonConvert.ToString(Path.Combine(m_Dir, "shots"))}");
+            var session = Session.App(uid, extra: $",\"video-folder\":{JsonConvert.ToString(Path.Combine(m_Dir, "videos"))},\"screenshot-folder\":{JsonConvert.ToString(Path.Combine(m_Dir, "shots"))}");
             var other = Session.App("other" + Guid.NewGuid().ToString("N"));
 
             var videos = Content(Call(session, "readTextFile", "'videos','f.txt'"));
