@@ -16,6 +16,9 @@ namespace Xilium.CefGlue
     /// Drives a render process handler on the calling thread, which becomes the renderer thread.
     /// Input lines: {"do":"browser"|"load"|"call"|"get"|"message"|"throw"|"release"|"destroy"|"wait", ...}.
     /// Output lines: send, js, callback, return, exception, value.
+    /// Page script keeps values in variables that a path may start with: a page function {"$fn":"cb"}
+    /// keeps the arguments of its last call as the array $cb, a call line with "as":"x" keeps its
+    /// result as $x (so "$cb.0.server.listen" is a function of an object that a callback was given).
     /// </summary>
     public sealed class CefHostSession
     {
@@ -79,7 +82,7 @@ namespace Xilium.CefGlue
             {
                 case "browser": CreateBrowser((int)o["id"], J("extra")); break;
                 case "load": Load((int)o["browser"], frame, S("url"), (bool?)o["main"] ?? false, S("name")); break;
-                case "call": Call(frame, S("path"), J("args") ?? "[]"); break;
+                case "call": Call(frame, S("path"), J("args") ?? "[]", S("as")); break;
                 case "get": Get(frame, S("path")); break;
                 case "message": Message((int?)o["browser"] ?? Frame(frame).Browser.Id, frame, S("name"), J("args") ?? "[]"); break;
                 case "throw": Throw(frame, S("message"), S("function"), S("script")); break;
@@ -126,8 +129,11 @@ namespace Xilium.CefGlue
             Settle(QuietMilliseconds);
         }
 
-        /// <summary>Page script calls the function at path with the JSON arguments; {"$fn":"cb"} is a page function.</summary>
-        public void Call(string frameId, string path, string argsJson)
+        /// <summary>
+        /// Page script calls the function at path with the JSON arguments; {"$fn":"cb"} is a page
+        /// function. With keepAs, the result is kept as the page variable $keepAs.
+        /// </summary>
+        public void Call(string frameId, string path, string argsJson, string keepAs = null)
         {
             Begin();
             var context = LiveContext(frameId);
@@ -145,6 +151,10 @@ namespace Xilium.CefGlue
                 }
                 var args = ((JArray)CefData.Parse(argsJson)).Select(a => new CefV8Value(PageValue(a, context))).ToArray();
                 var result = function.ExecuteFunction(holder, args);
+                if (result != null && keepAs != null)
+                {
+                    context.PageVariables[keepAs] = result.m_data;
+                }
                 Print(result != null ? "return " + Json(result) : "exception " + (function.GetException()?.Message ?? "Uncaught Error: the call failed"));
             });
             Settle(QuietMilliseconds);
@@ -303,6 +313,11 @@ namespace Xilium.CefGlue
             holder = value = new CefV8Value(context.Global);
             foreach (var key in (path ?? "").Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
             {
+                if (key[0] == '$' && value.m_data == context.Global)
+                {
+                    value = new CefV8Value(context.PageVariables.TryGetValue(key.Substring(1), out var variable) ? variable : V8Data.Undefined);
+                    continue;
+                }
                 if (!value.IsObject)
                 {
                     return "Uncaught TypeError: Cannot read properties of " + (value.IsUndefined ? "undefined" : Json(value)) + " (reading '" + key + "')";
@@ -337,7 +352,7 @@ namespace Xilium.CefGlue
                         var name = (string)o["$fn"];
                         if (!context.PageFunctions.TryGetValue(name, out var function))
                         {
-                            function = context.PageFunctions[name] = new V8Data(V8Kind.Function, null, context) { Name = name, Handler = new PageFunction(this) };
+                            function = context.PageFunctions[name] = new V8Data(V8Kind.Function, null, context) { Name = name, Handler = new PageFunction(this, context) };
                         }
                         return function;
                     }
@@ -398,15 +413,20 @@ namespace Xilium.CefGlue
         private sealed class PageFunction : CefV8Handler
         {
             private readonly CefHostSession m_session;
+            private readonly V8ContextData m_context;
 
-            public PageFunction(CefHostSession session)
+            public PageFunction(CefHostSession session, V8ContextData context)
             {
                 m_session = session;
+                m_context = context;
             }
 
             protected internal override bool Execute(string name, CefV8Value obj, CefV8Value[] arguments, out CefV8Value returnValue, out string exception)
             {
                 m_session.Print("callback " + name + " " + new JArray(arguments.Select(a => ToJson(a, new HashSet<V8Data>()))).ToString(Formatting.None));
+                var kept = new V8Data(V8Kind.Array, null, m_context);
+                kept.Items.AddRange(arguments.Select(a => a.m_data));
+                m_context.PageVariables[name] = kept;
                 returnValue = null;
                 exception = null;
                 return true;

@@ -15,6 +15,8 @@ namespace Xilium.CefGlue
         public readonly FrameData Frame;
         public readonly V8Data Global;
         public readonly Dictionary<string, V8Data> PageFunctions = new Dictionary<string, V8Data>();
+        // What page script keeps in its own variables: "$name" in a session path.
+        public readonly Dictionary<string, V8Data> PageVariables = new Dictionary<string, V8Data>();
         public bool Live = true;
 
         public V8ContextData(FrameData frame)
