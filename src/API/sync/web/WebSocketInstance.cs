@@ -137,12 +137,15 @@ namespace CEFBrowserProcess.API.sync.web
             _webSocket.OnMessage += OnWSMessage;
             if (Options.Credentials != null)
                 _webSocket.SetCredentials(Options.Credentials.UserName, Options.Credentials.Password, true);
-            _webSocket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-            _webSocket.SslConfiguration.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(
-                (Object o, X509Certificate cert, X509Chain chain, SslPolicyErrors err) =>
-                {
-                    return true;
-                });
+            if (Options.IsSecured)
+            {
+                _webSocket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+                _webSocket.SslConfiguration.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(
+                    (Object o, X509Certificate cert, X509Chain chain, SslPolicyErrors err) =>
+                    {
+                        return true;
+                    });
+            }
             _webSocket.ConnectAsync();
         }
 
