@@ -303,19 +303,22 @@ namespace Xilium.CefGlue
             {
                 return Wrap(property.Value);
             }
-            if (d.Accessor.Get(key, Wrap(d), out var returnValue, out var exception))
+            var handled = d.Accessor.Get(key, Wrap(d), out var returnValue, out var exception);
+            return Answer(handled, returnValue, exception);
+        }
+
+        /// <summary>
+        /// What a handler's answer gives the page: null with the exception kept, its value, or
+        /// undefined.
+        /// </summary>
+        private CefV8Value Answer(bool handled, CefV8Value returnValue, string exception)
+        {
+            if (handled && exception != null)
             {
-                if (exception != null)
-                {
-                    m_exception = CefV8Exception.Thrown(exception);
-                    return null;
-                }
-                if (returnValue != null)
-                {
-                    return Wrap(returnValue.m_data);
-                }
+                m_exception = CefV8Exception.Thrown(exception);
+                return null;
             }
-            return Wrap(V8Data.Undefined);
+            return Wrap(handled && returnValue != null ? returnValue.m_data : V8Data.Undefined);
         }
 
         public bool SetValue(int index, CefV8Value value) => index >= 0 && SetValue(index.ToString(CultureInfo.InvariantCulture), value);
@@ -420,19 +423,8 @@ namespace Xilium.CefGlue
             try
             {
                 m_exception = null;
-                if (d.Handler.Execute(d.Name, Wrap(obj?.m_data ?? context.Global), args, out var returnValue, out var exception))
-                {
-                    if (exception != null)
-                    {
-                        m_exception = CefV8Exception.Thrown(exception);
-                        return null;
-                    }
-                    if (returnValue != null)
-                    {
-                        return Wrap(returnValue.m_data);
-                    }
-                }
-                return Wrap(V8Data.Undefined);
+                var handled = d.Handler.Execute(d.Name, Wrap(obj?.m_data ?? context.Global), args, out var returnValue, out var exception);
+                return Answer(handled, returnValue, exception);
             }
             finally
             {
