@@ -98,29 +98,6 @@ namespace CEFBrowserProcess
         }
 
         /// <summary>
-        /// Permission is checked before argument count, so an unauthorized caller gets the
-        /// permission error even when the arguments are wrong. Accepts counts from m_RequiredParams
-        /// to m_RequiredParams + m_OptionalParams inclusive; with 2 required and 1 optional, 2 or 3
-        /// arguments pass. A refused call's arguments are disposed, as nothing hands them on.
-        /// </summary>
-        protected bool VerifyCall(CefFrame frame, string name, CefV8Value[] arguments, ref string exception)
-        {
-            if (!verifyPermissions(frame, name, ref exception))
-            {
-                JavascriptHelper.DisposeArray(name, arguments, false);
-                return false;
-            }
-
-            if (arguments.Length < m_RequiredParams || arguments.Length > m_RequiredParams + m_OptionalParams)
-            {
-                exception = GetArgumentErrorMessage(arguments);
-                JavascriptHelper.DisposeArray(name, arguments, false);
-                return false;
-            }
-            return true;
-        }
-
-        /// <summary>
         /// Nothing is held per context here; the frame's callbacks are released with its Handlers.
         /// </summary>
         public virtual void Clear(CefV8Context context)
@@ -135,8 +112,20 @@ namespace CEFBrowserProcess
             using (CefV8Context context = CefV8Context.GetCurrentContext())
             using (CefFrame frame = context.GetFrame())
             {
-                if (!VerifyCall(frame, name, arguments, ref exception))
+                // Permission is checked before argument count, so an unauthorized caller gets the
+                // permission error even when the arguments are wrong.
+                if (!verifyPermissions(frame, name, ref exception))
                 {
+                    JavascriptHelper.DisposeArray(name, arguments, false);
+                    return true;
+                }
+
+                // Accepts counts from m_RequiredParams to m_RequiredParams + m_OptionalParams
+                // inclusive; with 2 required and 1 optional, 2 or 3 arguments pass.
+                if (arguments.Length < m_RequiredParams || arguments.Length > m_RequiredParams + m_OptionalParams)
+                {
+                    exception = GetArgumentErrorMessage(arguments);
+                    JavascriptHelper.DisposeArray(name, arguments, false);
                     return true;
                 }
 

@@ -42,10 +42,22 @@ namespace CEFBrowserProcess
             using (CefV8Context context = CefV8Context.GetCurrentContext())
             using (CefFrame frame = context.GetFrame())
             {
-                // Arguments are disposed on every early return because they are not handed on
-                // to GenericSyncApiImpl.Execute.
-                if (!VerifyCall(frame, name, arguments, ref exception))
+                // Permission is checked before argument count, so an unauthorized caller gets the
+                // permission error even when the arguments are wrong.
+                if (!verifyPermissions(frame, name, ref exception))
                 {
+                    // Arguments are disposed on every early return because they are not handed on
+                    // to GenericSyncApiImpl.Execute.
+                    JavascriptHelper.DisposeArray(name, arguments, false);
+                    return true;
+                }
+
+                // Accepts counts from m_RequiredParams to m_RequiredParams + m_OptionalParams
+                // inclusive; with 2 required and 1 optional, 2 or 3 arguments pass.
+                if (arguments.Length < m_RequiredParams || arguments.Length > m_RequiredParams + m_OptionalParams)
+                {
+                    exception = GetArgumentErrorMessage(arguments);
+                    JavascriptHelper.DisposeArray(name, arguments, false);
                     return true;
                 }
 

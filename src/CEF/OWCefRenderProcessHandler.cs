@@ -234,7 +234,7 @@ namespace CEFBrowserProcess.CEF
                 }
             }
 
-            if (frame.IsMain || usedApi)
+            if (frame.IsMain)
             {
                 if (s_BrowserInfo.MainWindow?.Identifier == browser.Identifier)
                 {
@@ -344,10 +344,10 @@ namespace CEFBrowserProcess.CEF
                     SetFrameNameIfAvailable(browser, frame, frame.Url);
                 }
 
-                // The first main-frame context that arrives while no main window is held becomes
-                // the main window object. It keeps its own GetGlobal reference, which stays valid
-                // after the context wrapper is disposed below.
-                if (frame.IsMain && s_BrowserInfo.MainWindow == null)
+                // The main-frame context of the browser whose extra info says is-main-window
+                // becomes the main window object while none is held. It keeps its own GetGlobal
+                // reference, which stays valid after the context wrapper is disposed below.
+                if (frame.IsMain && s_BrowserInfo.MainWindow == null && IsBrowserMainWindow(browser))
                 {
                     // remove managed references to old instances because we will create a new one on main process 
                     DisposeMainWindowObject();
@@ -628,7 +628,7 @@ namespace CEFBrowserProcess.CEF
         {
             lock (s_BrowserInfo.Sync)
             {
-                return s_BrowserInfo.Browsers.First(x => browser.Identifier == x.Browser.Identifier)?.IsMainWindow ?? false;
+                return s_BrowserInfo.Browsers.FirstOrDefault(x => browser.Identifier == x.Browser.Identifier)?.IsMainWindow ?? false;
             }
         }
 

@@ -74,14 +74,6 @@ namespace ODKv2API
     {
     }
 
-    /// <summary>
-    /// A callback whose result is T; the enums that T's properties use are published with the
-    /// function.
-    /// </summary>
-    public class JSFunctionDescriptor<T> : JSFunctionDescriptor
-    {
-    }
-
     public class JSFunctionBaseResult
     {
         public bool Success { get; set; }

@@ -216,8 +216,6 @@ namespace Xilium.CefGlue
 
         public bool IsUserCreated => Obj?.UserCreated ?? false;
 
-        public bool HasException => m_exception != null;
-
         public CefV8Exception GetException() => m_exception;
 
         public bool IsSame(CefV8Value that)

@@ -117,6 +117,27 @@ namespace ValnoNo.Tests
         }
 
         [Theory]
+        [InlineData("UTF8")]
+        [InlineData("Unicode")]
+        public void ReadTextFileInChunksFromEachReturnedIndexReadsTheWholeFile(string i_Encoding)
+        {
+            var session = Frame(1);
+            var path = MakeFile("c.txt", "ab\ncafé\nxyz\n", i_Encoding == "Unicode" ? new UnicodeEncoding(false, false) : null);
+            var content = new StringBuilder();
+            JToken result = null;
+
+            for (int i = 0, offset = 0; i < 3; i++, offset = (int)result["info"]["index"])
+            {
+                result = CallBack(session, "ixnevia.io.readTextFile",
+                    $"[{Q(path)},{{\"encoding\":\"{i_Encoding}\",\"offset\":{offset},\"maxBytesToRead\":1}},{{\"$fn\":\"rt{i}\"}}]", "rt" + i);
+                content.Append((string)result["content"]);
+            }
+
+            Assert.Equal("ab\ncafé\nxyz\n", content.ToString());
+            Assert.True((bool)result["info"]["done"]);
+        }
+
+        [Theory]
         [InlineData("t.txt", 9, "offset is out of bounds (9 > 2)")]
         [InlineData("missing.txt", 0, "File not found '{0}'")]
         public void ReadTextFileRefusesOffsetPastTheEndAndMissingFiles(string i_Name, int i_Offset, string i_Error)

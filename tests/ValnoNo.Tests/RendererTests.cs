@@ -32,10 +32,10 @@ namespace ValnoNo.Tests
         [Fact]
         public void LocalhostPagesGetTheApiOnceABrowserEnablesLocalhost()
         {
-            if (!OWCefRenderProcessHandler._whitelistedtopLevelDomains.Contains("localhost"))
-            {
-                Assert.False(new Session().Open("http://localhost:8080/page.html").Has("ixnevia"));
-            }
+            // An earlier test may have enabled localhost for the process: start without it.
+            OWCefRenderProcessHandler._whitelistedtopLevelDomains.Remove("localhost");
+            OWCefRenderProcessHandler._whitelistedtopLevelDomains.Remove("127.0.0.1");
+            Assert.False(new Session().Open("http://localhost:8080/page.html").Has("ixnevia"));
 
             Session.App("localhostapp", extra: ",\"enable-localhost\":true");
 

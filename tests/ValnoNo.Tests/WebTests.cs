@@ -155,6 +155,21 @@ namespace ValnoNo.Tests
         }
 
         [Fact]
+        public void WebSocketServerAnswersOpenAndRaisesOnClosedWhenThePageClosesIt()
+        {
+            var s = Session.App("wsserveropenapp");
+            var port = FreePort();
+            s.Host.Call(s.Frame, "ixnevia.web.createWebSocketServer", "[]", "wss");
+            s.Call("$wss.onClosed.addListener", $"[{F("closed")}]");
+
+            var opened = Arg(s.Call("$wss.open", $"[{{\"port\":{port},\"services\":[\"chat\"]}},{F("opened")}]"), "opened");
+            var closed = s.Call("$wss.close");
+
+            Assert.True((bool)opened["success"]);
+            Assert.Contains(closed, l => l.StartsWith("callback closed "));
+        }
+
+        [Fact]
         public void WebSocketConnectsSendsReceivesAndCloses()
         {
             var received = new ConcurrentQueue<string>();
@@ -248,7 +263,7 @@ namespace ValnoNo.Tests
             Assert.Equal("POST payload yes", (string)answer["data"]);
 
             // Refused at once, before any request.
-            var remote = s.Call("ixnevia.web.sendHttpRequest", $"[\"http://192.0.2.1/\",\"GET\",[],\"\",{F("remote")}]");
+            var remote = s.Call("ixnevia.web.sendHttpRequest", $"[\"http://example.invalid/\",\"GET\",[],\"\",{F("remote")}]");
             Assert.Equal("only localhost/127.0.0.1 is supported", (string)Arg(remote, "remote")["error"]);
         }
 

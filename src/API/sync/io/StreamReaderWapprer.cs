@@ -18,7 +18,8 @@ namespace CEFBrowserProcess.API.sync.io
             {
                 int _charPos = (int)(_baseType.GetField("charPos", KbindingFlags) ?? _baseType.GetField("_charPos", KbindingFlags)).GetValue(this);
                 int _charLen = (int)(_baseType.GetField("charLen", KbindingFlags) ?? _baseType.GetField("_charLen", KbindingFlags)).GetValue(this);
-                int _pos = (int)BaseStream.Position - _charLen + _charPos;
+                char[] _charBuffer = (char[])(_baseType.GetField("charBuffer", KbindingFlags) ?? _baseType.GetField("_charBuffer", KbindingFlags)).GetValue(this);
+                int _pos = (int)BaseStream.Position - CurrentEncoding.GetByteCount(_charBuffer, _charPos, _charLen - _charPos);
                 return _pos;
             }
         }

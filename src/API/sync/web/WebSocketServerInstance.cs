@@ -81,6 +81,9 @@ namespace CEFBrowserProcess.API.sync.web
             {
                 throw new Exception(ex.Message);
             }
+
+            using (CefV8Value cefData = V8Helpers.CreateBaseResultObject(data, true))
+                callback?.ExecuteCallback(cefData);
         }
 
         private void Send(CefV8Value[] arguments)
@@ -137,8 +140,21 @@ namespace CEFBrowserProcess.API.sync.web
 
         private void Close(CefV8Value[] arguments = null)
         {
+            var wasRunning = _webSocketServer?.IsListening ?? false;
             _webSocketServer?.Stop();
             _webSocketServer = null;
+
+            // The page's close() of a running server raises onClosed; a dispose does not.
+            if (wasRunning && arguments != null)
+            {
+                try
+                {
+                    _eventsHandler["onClosed"].InvokeCallbacksSync(new { });
+                }
+                catch
+                {
+                }
+            }
         }
 
         private static ODKv2API.WebSocketServerOptions ParseCreateWebSocketArgument(CefV8Value[] arguments, out CefV8Value callback)
