@@ -111,7 +111,7 @@ namespace CEFBrowserProcess.Crashpad
             {
                 if (e.Metadata == null) return;
                 string message = JsonConvert.SerializeObject(e.Metadata, Formatting.Indented);
-                var jsonFile = Path.Combine(HelperCommonConfiguration.CrashPadFolder, $"{ e.Metadata["pid"]}.json");
+                var jsonFile = Path.Combine(HelperCommonConfiguration.CrashPadFolder, $"{Path.GetFileName((string)e.Metadata["pid"])}.json");
                 File.WriteAllText(jsonFile, message);
                 
                 try //  report Exception to Log Exception  
@@ -229,7 +229,7 @@ namespace CEFBrowserProcess.Crashpad
         {
             string dumpFile = string.Empty;
             try {
-                dumpFile = Path.Combine(HelperCommonConfiguration.CrashPadFolder, (string)metadata["filename"]);
+                dumpFile = Path.Combine(HelperCommonConfiguration.CrashPadFolder, Path.GetFileName((string)metadata["filename"]));
             } catch{ }
 
             var ixneviaException = new Exception(kNativeCrashExceptionName);
@@ -258,7 +258,7 @@ namespace CEFBrowserProcess.Crashpad
             }
 
             IxneviaAPI.Tracking.InsertStats(eIxneviaTracking.IxneviaNativeCrash, GetVersion());
-            CrashExceptionsHandler.SaveException(new Exception(exceptionIdentifier), exceptionIdentifier, "0.300.0.11", "ixnevia", null,
+            CrashExceptionsHandler.SaveException(new Exception(exceptionIdentifier), exceptionIdentifier, GetVersion(), "ixnevia", null,
                 username, null, false, string.Empty, string.Empty, string.Empty, string.Empty, true,
                 string.Empty, 
                 metaDataJsonFile, dumpAttached ? dumpFile : string.Empty, false,

@@ -45,14 +45,14 @@ namespace ValnoNo.Tests
         private static string Content(JToken i_Result) => (bool)i_Result["success"] ? (string)i_Result["content"] : (string)i_Result["error"];
 
         [Fact]
-        public void WriteTextFileAppendsAndReadTextFileReadsInTheAppsRoamingSpace()
+        public void WriteTextFileReplacesAndReadTextFileReadsInTheAppsRoamingSpace()
         {
             var session = Session.App("ext" + Guid.NewGuid().ToString("N"));
 
-            Call(session, "writeTextFile", "'appDataRoaming','notes/a.txt','hello '");
+            Call(session, "writeTextFile", "'appDataRoaming','notes/a.txt','hello there'");
             Call(session, "writeTextFile", "'appDataRoaming','notes/a.txt','world'");
 
-            Assert.Equal("hello world", Content(Call(session, "readTextFile", "'appDataRoaming','notes/a.txt'")));
+            Assert.Equal("world", Content(Call(session, "readTextFile", "'appDataRoaming','notes/a.txt'")));
         }
 
         [Fact]

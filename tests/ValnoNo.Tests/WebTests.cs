@@ -112,6 +112,14 @@ namespace ValnoNo.Tests
 
             s.Call("$again.0.server.close");
             Assert.True(Refused(port));
+
+            // A port that is taken fails each listen.
+            var taken = new TcpListener(IPAddress.Loopback, port);
+            taken.Start();
+            s.Call("ixnevia.web.createWebServer", $"[{port},{F("busy")}]");
+            Assert.False((bool)Arg(s.Call("$busy.0.server.listen", $"[{F("first")}]"), "first")["success"]);
+            Assert.False((bool)Arg(s.Call("$busy.0.server.listen", $"[{F("second")}]"), "second")["success"]);
+            taken.Stop();
         }
 
         [Fact]
@@ -262,6 +270,21 @@ namespace ValnoNo.Tests
             Assert.Equal(201, (int)answer["statusCode"]);
             Assert.Equal("POST payload yes", (string)answer["data"]);
 
+            // A response that can't be read is reported too.
+            server = new HttpListener();
+            server.Prefixes.Add($"http://127.0.0.1:{port}/");
+            server.Start();
+            server.GetContextAsync().ContinueWith(t =>
+            {
+                t.Result.Response.ContentType = "text/plain; charset=bogus";
+                t.Result.Response.OutputStream.Write(new byte[] { 65 }, 0, 1);
+                t.Result.Response.Close();
+            });
+            s.Host.Call(s.Frame, "ixnevia.web.sendHttpRequest", $"[\"http://127.0.0.1:{port}/\",\"GET\",[],\"\",{F("unreadable")}]");
+            var unreadable = Arg(Until(s, "callback unreadable "), "unreadable");
+            server.Close();
+            Assert.False((bool)unreadable["success"]);
+
             // Refused at once, before any request.
             var remote = s.Call("ixnevia.web.sendHttpRequest", $"[\"http://example.invalid/\",\"GET\",[],\"\",{F("remote")}]");
             Assert.Equal("only localhost/127.0.0.1 is supported", (string)Arg(remote, "remote")["error"]);
@@ -273,7 +296,11 @@ namespace ValnoNo.Tests
             var received = new ConcurrentQueue<string>();
             var peer = StartPeer(received, out var peerPort);
             int webPort = FreePort(), wssPort = FreePort();
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
             var s = Session.App("webreleaseapp");
+            // A request still waiting for its answer goes with the context too.
+            s.Call("ixnevia.web.sendHttpRequest", $"[\"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/\",\"GET\",[],\"\",{F("pending")}]");
             s.Call("ixnevia.web.createWebServer", $"[{webPort},{F("server")}]");
             s.Call("$server.0.server.listen");
             s.Host.Call(s.Frame, "ixnevia.web.createWebSocketServer", "[]", "wss");
@@ -288,6 +315,7 @@ namespace ValnoNo.Tests
             Assert.True(Refused(webPort));
             Assert.True(SpinWait.SpinUntil(() => client.ReadyState == WebSocketState.Closed && received.Contains("closed"), 5000));
             peer.Stop();
+            silent.Stop();
         }
 
         [Theory]

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Xilium.CefGlue;
 
 namespace CEFBrowserProcess.API.sync.web
@@ -75,7 +76,8 @@ namespace CEFBrowserProcess.API.sync.web
         {
             try
             {
-                var response = await HttpRequest.SendAsync(url, method.ToString(), headers, data, UserAgents.IxneviaClientUserAgent);
+                var response = await HttpRequest.SendAsync(url, method.ToString(), headers, data, UserAgents.IxneviaClientUserAgent)
+                    .ContinueWith(t => t.Status == TaskStatus.RanToCompletion ? t.Result : Tuple.Create((HttpStatusCode)0, t.Exception?.GetBaseException().Message ?? string.Empty));
                 try
                 {
                     using (var taskRunner = Context.GetTaskRunner())

@@ -35,6 +35,7 @@ namespace CEFBrowserProcess.API.sync.web
                 {
                     if (x.Context?.IsSame(context) ?? true)
                     {
+                        x.Disposed -= SyncInstanceObjectDisposed;
                         x.Dispose();
                         return true;
                     }

@@ -67,6 +67,8 @@ namespace CEFBrowserProcess.API.sync.web
             _webServer = new IxneviaOdkWebServer();
             if (!_webServer.Init(Port, out string serverUrl))
             {
+                _webServer.Dispose();
+                _webServer = null;
                 using (var result = Helpers.CreateBaseResultObject(false, serverUrl, true))
                 {
                     callback?.ExecuteCallback(result);

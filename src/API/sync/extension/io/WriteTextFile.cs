@@ -50,7 +50,7 @@ namespace CEFBrowserProcess.API.sync.@extension.io
                 }
                 string fullPath = Path.Combine(rootPath, _path);
                 AssureDirectoryExists(fullPath);
-                using (StreamWriter writer = new StreamWriter(fullPath, true))
+                using (StreamWriter writer = new StreamWriter(fullPath, false))
                 {
                     writer.Write(_content);
                 }
