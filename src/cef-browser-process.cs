@@ -369,7 +369,7 @@ namespace CEFBrowserProcess
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (Type + "|" + AssemblyFile).GetHashCode();
 
         }
     }
@@ -506,7 +506,7 @@ namespace CEFBrowserProcess
                 using (var ctx = CefV8Context.GetCurrentContext())
                 using(var frame = ctx?.GetFrame())
                 {
-                    RendererLogger.Instance.Error("add\remote  Listener '" + m_EventName + "' (" + (frame?.Url ?? "null") + ") error", ex);
+                    RendererLogger.Instance.Error("add\\remove  Listener '" + m_EventName + "' (" + (frame?.Url ?? "null") + ") error", ex);
                 }
             }
             return true;

@@ -171,6 +171,7 @@ namespace CEFBrowserProcess.CEF
         {
             // A copy is kept because the stored message is read again for every frame loaded
             // later.
+            BrowserInfo.MatchesContextScriptMessage?.Dispose();
             BrowserInfo.MatchesContextScriptMessage = message.Copy();
             // Pages already open get the scripts now. Only their main frames are covered.
             ApplyMatchesContentScriptExistingBrowsers();
@@ -178,6 +179,7 @@ namespace CEFBrowserProcess.CEF
 
         internal static void SetWindowContentScript(CefBrowser brwoser, CefProcessMessage message)
         {
+            BrowserInfo.WindowsContextScriptMessage?.Dispose();
             BrowserInfo.WindowsContextScriptMessage = message.Copy();
             ApplyWindowScriptsForExistingBrowsers();
         }

@@ -559,7 +559,7 @@ namespace CEFBrowserProcess.CEF
             if (iframeUrl.Scheme == Uri.UriSchemeHttps &&
                 (iframeUrl.Host == "www.ixnevia.com" || iframeUrl.Host == "content.ixnevia.com"))
             {
-                return true;
+                return !_blacklistedurls.Any(url.Contains);
             }
 
             if (iframeUrl.Host.EndsWith(".ixnevia.io") || iframeUrl.Host.EndsWith(".ixnevia.co"))
@@ -590,8 +590,8 @@ namespace CEFBrowserProcess.CEF
                     // Check the blacklisted urls, so we wont inject the API in specific urls that are whitelisted
                     foreach (var blacklisted in _blacklistedurls)
                     {
-                        // Substring test on the whole lowercased URL, applied only after a
-                        // whitelist match.
+                        // Substring test on the whole lowercased URL, as for the fixed hosts
+                        // above.
                         if (url.Contains(blacklisted))
                         {
                             return false;
@@ -644,7 +644,7 @@ namespace CEFBrowserProcess.CEF
                 // Used as the dedup key: the URL up to its first "?".
                 string qureystr = url.Split(new string[] { "?" }, StringSplitOptions.RemoveEmptyEntries)[0];
                 //add only one frame
-                bool alreadyHasFrame = s_BrowserInfo.Frames.FirstOrDefault(x => x.Url == qureystr) != null;
+                bool alreadyHasFrame = s_BrowserInfo.Frames.FirstOrDefault(x => x.Url?.Split('?')[0] == qureystr) != null;
                 if (alreadyHasFrame)
                 {
                     return;

@@ -70,7 +70,10 @@ namespace CEFBrowserProcess.CEF
                     return false;
                 }
             }
-            catch { }
+            catch (Exception e)
+            {
+                Common.RendererLogger.Instance.Error("message '" + messageType.ToString() + "' error", e);
+            }
 
             if (disoseBrowser)
             {
@@ -236,6 +239,7 @@ namespace CEFBrowserProcess.CEF
                         s_BrowserInfo.DynamicApisToInject.Add(name, iconUrl);
                     }
                 }
+                settings.Dispose();
             }
         }
     }

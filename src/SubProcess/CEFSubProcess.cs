@@ -42,7 +42,6 @@ namespace CEFBrowserProcess.SubProcess
             catch (CefRuntimeException ex)
             {
                 LogException(ex);
-                LogException(ex);
                 return 2;
             }
             catch (Exception ex)

@@ -164,10 +164,12 @@ namespace ValnoNo.Tests
             Assert.Equal(disposed + 1, SharedPlugin.Disposed);
         }
 
-        [Fact]
-        public void MissingAssemblyGivesErrorStatus()
+        [Theory]
+        [InlineData("/nonexistent/Missing.dll", "Missing.dll")]
+        [InlineData("", "")]
+        public void MissingAssemblyGivesErrorStatus(string file, string fileName)
         {
-            var session = LoadPlugin("ValnoNo.Tests.Missing", "/nonexistent/Missing.dll");
+            var session = LoadPlugin("ValnoNo.Tests.Missing", file);
 
             var lines = session.Take();
             var result = Session.Json(lines.Single(l => l.StartsWith("callback cb ")), "callback cb ")[0];
@@ -175,7 +177,7 @@ namespace ValnoNo.Tests
             Assert.False((bool)result["success"]);
             Assert.Equal("Failed to create plugin instance", (string)result["error"]);
             Assert.Null(result["sample"]);
-            Assert.Contains(lines, l => l.StartsWith("js ") && l.Contains("Fail to load plugin [Missing.dll]"));
+            Assert.Contains(lines, l => l.StartsWith("js ") && l.Contains("Fail to load plugin [" + fileName + "]"));
         }
 
         [Theory]

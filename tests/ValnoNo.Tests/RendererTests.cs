@@ -16,6 +16,7 @@ namespace ValnoNo.Tests
         [InlineData(kStoreUrl, "ixnevia,ixneviaInternal,IxneviaStore")]
         [InlineData("https://www.ixnevia.com/page", "ixnevia")]
         [InlineData("http://www.ixnevia.com/page", "")]
+        [InlineData("https://www.ixnevia.com/ads/banner.html", "")]
         [InlineData("https://games.ixnevia.io/data.json", "ixnevia")]
         [InlineData("https://unknown.example/", "")]
         [InlineData("about:blank", "")]

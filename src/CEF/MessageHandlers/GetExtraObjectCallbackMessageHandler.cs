@@ -61,7 +61,7 @@ namespace CEFBrowserProcess.CEF.MessageHandlers
                             }
                             catch (Exception e)
                             {
-                                var extraObjectFileName = new FileInfo(serviceObjectData.AssemblyFile).Name;
+                                var extraObjectFileName = Path.GetFileName(serviceObjectData.AssemblyFile);
                                 RendererLogger.Instance.Error("Failed creating extra object: " + extraObjectFileName + "!", e);
                                 error = e.Message;
                             }
