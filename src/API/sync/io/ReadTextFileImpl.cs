@@ -25,8 +25,8 @@ namespace CEFBrowserProcess.API.sync.io
                 if (_options.offset >= fileStream.Length && !shouldReturnUnblockingString)
                 {
                     _serializer.Serialize(new { done = true, length = 0 });
-                    fileStream.Dispose();
-                    return new ReadFileResult() { Success = false, Error = "offset is out of bounds " + $"({_options.offset} > {fileStream.Length})" };
+                    using (fileStream)
+                        return new ReadFileResult() { Success = false, Error = "offset is out of bounds " + $"({_options.offset} > {fileStream.Length})" };
                 }               
                 using (fileStream)
                 {
