@@ -106,6 +106,7 @@ namespace CEFBrowserProcess
 		public void Execute(CefListValue list)
 		{
 			CefV8Value[] args = null;
+			bool posted = false;
 			try
 			{
 				CefV8Context execution_context = null;
@@ -135,9 +136,10 @@ namespace CEFBrowserProcess
 							// on the context's own thread.
 							var listCopy = list != null ? list.Copy() : null;
 							// Returning here skips the arg cleanup and dispose-on-mark in the
-							// finally only in effect, since args is still null; _markToDispose is
+							// finally, since args is still null and posted is set; _markToDispose is
 							// honoured by the posted run instead.
 							task_runner.PostTask(new GenericCefTaskBase<object>(x => ((CefFunc)x).Execute(listCopy), this, true));
+							posted = true;
 							return;
 						}
 					}
@@ -216,7 +218,7 @@ namespace CEFBrowserProcess
 
 				// A Dispose requested while executing was deferred by setting _markToDispose; it
 				// is completed here once the call is over.
-				if (_markToDispose)
+				if (_markToDispose && !posted)
 					this.Dispose();
 
 				if (_gcCollectExecution)
@@ -295,7 +297,7 @@ namespace CEFBrowserProcess
 							convertedArgs = new CefV8Value[argsArray.Length];
 							for (int i = 0; i < argsArray.Length; ++i)
 							{
-								convertedArgs[i] = CreateToCefValue(argsArray[i], null);
+								convertedArgs[i] = CreateToCefValue(argsArray[i], null, this);
 								// One failed conversion cancels the whole call; the function is
 								// not invoked with partial arguments, and a warning is echoed to
 								// the page console.
@@ -549,7 +551,7 @@ namespace CEFBrowserProcess
 			try
 			{
 				retCefV8Value = ConvertAndSetValueNoDotnet(value, accessor, i_Func);
-				if (retCefV8Value == null && !do_not_convert_dot_net)
+				if (retCefV8Value == null && !do_not_convert_dot_net && !(value is JToken))
 				{
 					retCefV8Value = createCefObjectFromDotNetObject(value, accessor, false);
 				}
@@ -708,8 +710,8 @@ namespace CEFBrowserProcess
             CefV8Accessor accessor = null;
 			CefV8Value retCefV8Value = CefV8Value.CreateObject(accessor, null);
 			
-            PropertyInfo[] propertiesValues = i_Type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
-			FieldInfo[] FieldsValues = i_Type.GetFields(BindingFlags.Public | BindingFlags.Instance);
+            PropertyInfo[] propertiesValues = i_Type.GetProperties(BindingFlags.Public | BindingFlags.Static);
+			FieldInfo[] FieldsValues = i_Type.GetFields(BindingFlags.Public | BindingFlags.Static);
             MethodInfo[] methodsValues = i_Type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
             EventInfo[] eventValues = i_Type.GetEvents(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
 
@@ -719,7 +721,8 @@ namespace CEFBrowserProcess
 				{
 					if (!pi.GetIndexParameters().Any()) //skip indexers
 					{
-						// The property is read with the Type object as the target instance.
+						// There is no instance here: only static members have values, and the
+						// Type object passed as their target is ignored.
 						using (CefV8Value val = ConvertAndSetValue(pi.GetValue(i_Type, null), accessor))
 						{
 							if (val == null)
@@ -749,6 +752,7 @@ namespace CEFBrowserProcess
 
                 if (odkObjectAttribute == null)
                 {
+                    retCefV8Value.Dispose();
                     return null;
                 }
 
@@ -761,7 +765,8 @@ namespace CEFBrowserProcess
                     // stay separate, e.g. "ns.Obj.Changed_7".
                     string key = odkNameSpaceStr + "." + odkObjectNameStr + "." + ei.Name + "_" + i_Id;
                     Handlers foundHandler = null;
-                    if (CEF.OWCefRenderProcessHandler.Instance.m_HandlersByFrameId.TryGetValue(i_Func.Context.GetFrame().Identifier,out foundHandler))
+                    using (var frame = i_Func.Context.GetFrame())
+                    if (CEF.OWCefRenderProcessHandler.Instance.m_HandlersByFrameId.TryGetValue(frame.Identifier,out foundHandler))
                     {
                         //get list of existing event handlers.   
 
@@ -990,8 +995,8 @@ namespace CEFBrowserProcess
         }
 
         /// <summary>
-        /// Unlike the dictionary version, nested dictionaries and lists obtained here are not
-        /// disposed after conversion.
+        /// As in the dictionary version, nested dictionaries and lists are disposed after
+        /// conversion.
         /// </summary>
         private static CefV8Value createCefV8ValueFromCefList(CefListValue source)
         {
@@ -1023,10 +1028,16 @@ namespace CEFBrowserProcess
                             convertedVal = CefV8Value.CreateString(val.GetString());
                             break;
                         case CefValueType.Dictionary:
-                            convertedVal = createCefV8ValueFromCefDictinary(val.GetDictionary());
+                            using (var dict = val.GetDictionary())
+                            {
+                                convertedVal = createCefV8ValueFromCefDictinary(dict);
+                            }
                             break;
                         case CefValueType.List:
-                            convertedVal = createCefV8ValueFromCefList(val.GetList());
+                            using (var list = val.GetList())
+                            {
+                                convertedVal = createCefV8ValueFromCefList(list);
+                            }
                             break;
                     }
 

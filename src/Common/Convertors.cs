@@ -133,7 +133,7 @@ namespace CEFBrowserProcess.Common
             var arr = new Newtonsoft.Json.Linq.JArray();
             for (int i = 0; i < val.GetArrayLength(); i++)
             {
-                CefV8Value obj = val.GetValue(i);
+                using CefV8Value obj = val.GetValue(i);
 
                 // Only array types give nested elements a type hint. Primitive elements always
                 // take the untyped number path.

@@ -307,11 +307,17 @@ namespace CEFBrowserProcess.V8
                     if (convertedArg != null && targetArg.BaseType != typeof(Enum))
                     {
                         var badValue = false;
+                        // A script object for a parameter of another class goes on as a JObject,
+                        // which Execute deserializes into the parameter type.
+                        if (arg.IsObject && !arg.IsArray && targetArg.IsClass && !targetArg.IsInstanceOfType(convertedArg))
+                        {
+                            convertedArg = JObject.Parse((string)convertedArg);
+                        }
                         // Integral mismatches are narrowed or widened with Convert. For example, a
                         // script int 5 bound to a long parameter becomes 5L. Values out of range
                         // make Convert throw, and the catch below turns that into a failed
                         // overload.
-                        if (targetArg.IsInstanceOfType(convertedArg) == false)
+                        else if (targetArg.IsInstanceOfType(convertedArg) == false)
                         {
                             //pass int as uint in case input arg type is different then the required type
                             var isTargetArgUInt = targetArg == typeof(uint) || targetArg == typeof(int) || targetArg == typeof(long) || targetArg == typeof(ulong);

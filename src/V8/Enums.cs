@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.ComponentModel;
@@ -18,6 +19,10 @@ namespace CEFBrowserProcess.V8
     /// </summary>
     static class Enums
     {
+        // API namespace and callback payload types being scanned on the current path, so that
+        // types that refer back to themselves are not scanned again.
+        private static readonly HashSet<Type> s_TypesInScan = new HashSet<Type>();
+
         internal static void ensureCustomMethodParameters(string parentPath, CefV8Value toplevel, MethodInfo mi)
         {
             if (mi == null)
@@ -43,9 +48,8 @@ namespace CEFBrowserProcess.V8
                 return;
             }
 
-            // Callbacks are taken from the event's other methods, so only extra accessors are
-            // scanned, not add and remove.
-            var cbs = mi.GetOtherMethods();
+            // The callback is the event handler's Invoke method; add and remove are not scanned.
+            var cbs = new[] { mi.EventHandlerType?.GetMethod("Invoke") };
 
             if (cbs == null)
             {
@@ -105,14 +109,15 @@ namespace CEFBrowserProcess.V8
             }
             else if (type.Namespace == "ODKv2API")
             {
-                // For API namespace types, an existing internal object with the injected name
-                // marks the type as already visited. This stops recursion through types that refer
-                // back to themselves.
+                // For API namespace types, an existing internal object with the injected name, or
+                // the type being scanned already on this path, marks the type as visited. This
+                // stops recursion through types that refer back to themselves.
                 using (var internalObj = SelrobexApi.getInternalObject(toplevel, typeName))
                 {
+                    bool scanning = internalObj == null && s_TypesInScan.Add(type);
                     try
                     {
-                        if (internalObj != null)
+                        if (!scanning)
                         {
                             return;
                         }
@@ -127,8 +132,9 @@ namespace CEFBrowserProcess.V8
                     {
                         // Callback descriptor types are scanned only on the first visit, matching
                         // the early return above.
-                        if (internalObj == null)
+                        if (scanning)
                         {
+                            s_TypesInScan.Remove(type);
                             ensureFunctionCallbackTypes(parentPath, toplevel, type);
                         }
                     }
@@ -191,11 +197,13 @@ namespace CEFBrowserProcess.V8
                     var typeName = getTypeName(pt);
                     createEnumObject(toplevel, parentPath, typeName, pt);
                 }
-                else if (pt.IsInterface)
+                else if (pt.IsInterface && s_TypesInScan.Add(pt))
                 {
-                    // Interface properties are walked recursively. Class-typed properties are not.
+                    // Interface properties are walked recursively, once on a path. Class-typed
+                    // properties are not.
                     var subProps = pt.GetProperties();
                     EnumTypeProperites(parentPath, toplevel, subProps);
+                    s_TypesInScan.Remove(pt);
                 }
             }
         }

@@ -44,7 +44,8 @@ namespace CEFBrowserProcess.V8
         internal static void Inject(CefFrame frame, CefV8Value parent, string path, Type type, string obsoleteMessage = null)
         {
             var methods = type.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly);
-            foreach (var current in type.GetInterfaces())
+            // Only the direct interfaces: each injects its own bases.
+            foreach (var current in type.GetInterfaces().Except(type.GetInterfaces().SelectMany(i => i.GetInterfaces())))
             {
                 Inject(frame, parent, path, current, obsoleteMessage);
             }
@@ -122,7 +123,6 @@ namespace CEFBrowserProcess.V8
                 if (parent.HasValue(name))
                 {
                     //overload methd
-                    bool ownsMethodsArrary = false;
                     CefV8Value methodsArray;
                     if (parent.HasValue(k_IxneviaMethodOverloading))
                     {
@@ -132,7 +132,6 @@ namespace CEFBrowserProcess.V8
                     {
                         methodsArray = CefV8Value.CreateArray(0);
                         parent.SetValue(k_IxneviaMethodOverloading, methodsArray, CefV8PropertyAttribute.None);
-                        ownsMethodsArrary = true;
                     }
                     int index = 0;
                     // Finds the first index without a value. When there are no gaps, index ends at
@@ -147,10 +146,9 @@ namespace CEFBrowserProcess.V8
                     methodsArray.SetValue(index,customMethod);
                     
                       
-                    // The array handle is disposed only when it was created here. It stays
+                    // The array handle is disposed whether it was created or read here. It stays
                     // reachable through the parent property.
-                    if(ownsMethodsArrary)
-                        methodsArray.Dispose();
+                    methodsArray.Dispose();
 
                 }
                 else
@@ -402,9 +400,10 @@ namespace CEFBrowserProcess.V8
                     string parentPath = string.Join(".", names, 0, names.Length - 1);
                     string segment = names[names.Length - 1];
 
-                    using (var parent = getInternalObject(global, parentPath, true, null))
+                    // A path without a dot names a property of the global itself.
+                    using (var parent = names.Length > 1 ? getInternalObject(global, parentPath, true, null) : null)
                     {
-                        parent.SetValue(segment, val, CefV8PropertyAttribute.None);
+                        (parent ?? global).SetValue(segment, val, CefV8PropertyAttribute.None);
                     }
                 }
             }
@@ -414,7 +413,7 @@ namespace CEFBrowserProcess.V8
             }
         }
         /// <summary>
-        /// A failure in one dynamic API is swallowed, so the remaining namespaces are still
+        /// A failure in one dynamic API is reported, and the remaining namespaces are still
         /// injected.
         /// </summary>
         internal void InjectDynamicApis(CefV8Value global,CefFrame frame)
@@ -424,9 +423,9 @@ namespace CEFBrowserProcess.V8
                 try
                 {
                     InjectDynamicApi(global, frame, pair.Key, pair.Value);
-                }catch
+                }catch (Exception ex)
                 {
-
+                    Helpers.ReportError(null, "InjectDynamicApi error: " + pair.Key, ex.ToString());
                 }
             }
         }
@@ -472,8 +471,8 @@ namespace CEFBrowserProcess.V8
             }
         }
         /// <summary>
-        /// The first type that throws ends the loop for all the types after it. A null type from an
-        /// unresolved --owapi argument would do that.
+        /// The first type that throws ends the loop for all the types after it; the error is
+        /// reported.
         /// </summary>
         private void InjectTypes(CefV8Value global,CefFrame frame)
         {
@@ -489,8 +488,9 @@ namespace CEFBrowserProcess.V8
                     }
                     InjectGlobalAPI(global, frame, name, t);
                 }
-            }catch
+            }catch (Exception ex)
             {
+                Helpers.ReportError(null, "InjectTypes error", ex.ToString());
             }
         }
         private void InjectGlobalAPIs(CefV8Value global,CefFrame frame,bool includeInternal,bool includeStore)
@@ -548,10 +548,10 @@ namespace CEFBrowserProcess.V8
                 }
                 if (s.StartsWith("--owapi="))
                 {
-                    // Type.GetType returns null for a name it cannot resolve, and that null is
-                    // still added to the list.
+                    // Type.GetType returns null for a name it cannot resolve; that name is skipped.
                     Type apiImplementationType = Type.GetType(s.Substring("--owapi=".Length));
-                    _typesForInjection.Add(apiImplementationType);
+                    if (apiImplementationType != null)
+                        _typesForInjection.Add(apiImplementationType);
                     continue;
                 }
                 if (s.StartsWith(ConevtArgsString("ow-dynamic")))
@@ -757,6 +757,9 @@ namespace CEFBrowserProcess.V8
                 var newObj = obj?.GetValue(segment);
                 if(newObj==null ||newObj.IsUndefined)
                 {
+                    newObj?.Dispose();
+                    if (obj != toplevel)
+                        obj.Dispose();
                     return null;
                 }
                 if (obj  != null && obj != toplevel)

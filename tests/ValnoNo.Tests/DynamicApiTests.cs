@@ -8,6 +8,33 @@ using Ixnevia.ODK.Common.Attributes;
 using ODKv2API;
 using Xunit;
 
+namespace ODKv2API
+{
+    public enum LoopState
+    {
+        Idle,
+        Busy
+    }
+
+    /// <summary>A parameter type that refers to itself.</summary>
+    public class LoopNode
+    {
+        public LoopNode Next { get; set; }
+    }
+
+    /// <summary>A callback payload whose interface refers to itself.</summary>
+    public interface ILoopPayload
+    {
+        ILoopPayload Parent { get; }
+
+        LoopState State { get; }
+    }
+
+    public class LoopCallback<T> : JSFunctionDescriptor
+    {
+    }
+}
+
 namespace ValnoNo.Tests
 {
     /// <summary>
@@ -16,6 +43,8 @@ namespace ValnoNo.Tests
     [OdkObject("sample", "Recorder")]
     public interface ISampleRecorder
     {
+        string name { get; }
+
         event Action<object> onStateChanged;
 
         void start(string name, Action<object> callback);
@@ -25,6 +54,8 @@ namespace ValnoNo.Tests
     public interface ISampleApi
     {
         void hello(string name, JSFunctionDescriptor callback);
+
+        void walk(LoopNode node, LoopCallback<ILoopPayload> callback);
     }
 
     public class DynamicApiTests
@@ -87,10 +118,13 @@ namespace ValnoNo.Tests
             var output = RunRenderer("--owapi=ValnoNo.Tests.ISampleApi,ValnoNo.Tests --owapi=ODKv2API.TeamSpeak.IxneviaTeamspeak --ow-permissions=1",
                 "{\"do\":\"call\",\"frame\":\"f1\",\"path\":\"sampleApi.hello\",\"args\":[\"x\",{\"$fn\":\"cb\"}]}\n"
                 + "{\"do\":\"get\",\"frame\":\"f1\",\"path\":\"IxneviaTeamspeak.init\"}\n"
+                + "{\"do\":\"get\",\"frame\":\"f1\",\"path\":\"sampleApi.enums.LoopState\"}\n"
                 + "{\"do\":\"call\",\"frame\":\"f1\",\"path\":\"ixnevia.io.exist\",\"args\":[\"/\",{\"$fn\":\"exists\"}]}");
 
             Assert.Contains("send InvokeFunction [\"sampleApi.hello\",[\"S_x\",1],\"\"]", output);
             Assert.Contains("value IxneviaTeamspeak.init \"function init\"", output);
+            // Types that refer to themselves are scanned once for their enums.
+            Assert.Contains("value sampleApi.enums.LoopState {\"Idle\":\"Idle\",\"Busy\":\"Busy\"}", output);
             Assert.Contains(output, l => l.StartsWith("callback exists [{\"success\":true"));
         }
 
@@ -110,6 +144,12 @@ namespace ValnoNo.Tests
             session.Call("$got.0.recorder.onStateChanged.addListener", "[{\"$fn\":\"state\"}]");
             session.Host.Message(session.BrowserId, session.Frame, "InvokeEvent", "[\"sample.Recorder.onStateChanged_7\",[\"S_recording\"]]");
             Assert.Contains("callback state [\"recording\"]", session.Take());
+
+            // A contract type that this process can't load gives no proxy; the renderer goes on.
+            send = session.Call("ixnevia.teamspeak.init", "[{},{\"$fn\":\"lost\"}]").Single(l => l.StartsWith("send InvokeFunction "));
+            session.Host.Message(session.BrowserId, session.Frame, "AsyncInvokeFunction",
+                $"[{(int)Session.Json(send, "send InvokeFunction ")[1][1]},[\"O_{{\\\"recorder\\\":{{\\\"OdkObjectContract\\\":\\\"ValnoNo.Tests.NoSuchRecorder, ValnoNo.Tests\\\",\\\"Id\\\":\\\"8\\\"}}}}\"],false]");
+            Assert.Equal("function init", (string)session.Get("ixnevia.teamspeak.init"));
         }
     }
 }

@@ -13,6 +13,11 @@ namespace ValnoNo.Tests
         Green
     }
 
+    public class Greeting
+    {
+        public string Name { get; set; }
+    }
+
     /// <summary>
     /// A plugin for the tests and the README example: any .NET class can serve as one.
     /// </summary>
@@ -38,6 +43,11 @@ namespace ValnoNo.Tests
             return "number:" + number * times;
         }
 
+        public string greet(Greeting greeting)
+        {
+            return greeting.Name + "!";
+        }
+
         public string paint(Shade shade, Shade[] more)
         {
             return shade + "+" + string.Join(",", more);
@@ -56,6 +66,11 @@ namespace ValnoNo.Tests
         public void pair(Action<object, object> callback)
         {
             callback(1, "two");
+        }
+
+        public void recorder(Action<object> callback)
+        {
+            callback(JObject.Parse("{\"OdkObjectContract\":\"ValnoNo.Tests.ISampleRecorder, ValnoNo.Tests\",\"Id\":\"9\"}"));
         }
 
         public void list(Action<object[]> callback)
@@ -198,6 +213,7 @@ namespace ValnoNo.Tests
         [InlineData("paint", "[\"purple\",[]]", "return \"Unknown+\"")]                        // unknown name falls back to zero
         [InlineData("paint", "[1,[\"Green\"]]", "return \"Red+Green\"")]                       // number as enum
         [InlineData("sum", "[[1,2,3],4]", "return 10")]                                          // int widened to long
+        [InlineData("greet", "[{\"Name\":\"bob\"}]", "return \"bob!\"")]                                // object deserialized into the class
         [InlineData("sum", "[5]", "exception Uncaught Error: Failed to execute sum on SamplePlugin with 1 arguments. details: arguments are not match ")]
         [InlineData("describe", "[{\"$fn\":\"f\"}]", "exception Uncaught Error: Failed to execute describe on SamplePlugin with 1 arguments. details: The function 'describe' expects argument 0 of type Int32, got 'null'. ")]
         public void ArgumentsAreConvertedToTheParameterTypes(string method, string args, string expected)
@@ -211,6 +227,7 @@ namespace ValnoNo.Tests
         [InlineData("later", "[\"abc\",{\"$fn\":\"f\"}]", "callback f [\"ABC\"]")]
         [InlineData("pair", "[{\"$fn\":\"f\"}]", "callback f [1,\"two\"]")]
         [InlineData("list", "[{\"$fn\":\"f\"}]", "callback f [1,2,3]")]
+        [InlineData("recorder", "[{\"$fn\":\"f\"}]", "callback f [{\"onStateChanged\":{")]                // host-object proxy
         [InlineData("typed", "[{\"$fn\":\"f\"}]", "exception Uncaught Error: Failed to execute typed on SamplePlugin with 1 arguments. details: argument '0' error: unsupported .NET callback format")]
         [InlineData("fail", "[\"x\"]", "exception Uncaught Error: Failed to execute fail on SamplePlugin with 1 arguments. details: System.Reflection.TargetInvocationException")]
         public void CallbacksOfTheActionShapesAreCalledAndFailuresReported(string method, string args, string expected)

@@ -66,7 +66,7 @@ namespace ODKv2API.TeamSpeak
     {
         int serverId { get; }
         int channelId { get; }
-        int channelName { get; }
+        string channelName { get; }
     }
 
     public interface ClientObject
@@ -223,7 +223,7 @@ namespace ODKv2API.TeamSpeak
         int newChannelId { get; }
         string message { get; }
         int executerClientId { get; }
-        int executerClientName { get; }
+        string executerClientName { get; }
 
     }
 
@@ -261,7 +261,7 @@ namespace ODKv2API.TeamSpeak
     {
         int serverId { get; }
         bool isAway { get; }
-        bool awayMessage { get; }
+        string awayMessage { get; }
     }
 
     public interface PokeMessageDataObject
@@ -303,7 +303,7 @@ namespace ODKv2API.TeamSpeak
         /// </summary>
         void pokeClient(uint serverId, uint clientId, string message, JSFunctionDescriptor callback);
         void kickClient(uint serverId, uint clientId, string message, bool fromChannel, JSFunctionDescriptor callback);
-        void banClient(uint serverId, uint clientId, string message, bool banTimeInSeconds, JSFunctionDescriptor callback);
+        void banClient(uint serverId, uint clientId, string message, uint banTimeInSeconds, JSFunctionDescriptor callback);
         event EventHandler onDisconnectedFromClient;
         event EventHandler onServerStatusChange;
         event EventHandler onActiveServerChanged;
