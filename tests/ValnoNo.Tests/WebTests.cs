@@ -209,6 +209,8 @@ namespace ValnoNo.Tests
         public void WebSocketSendCutOffByThePeerRaisesOnError()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
+            // A small receive window, so that the message can't be buffered whole before the reset.
+            listener.Server.ReceiveBufferSize = 4096;
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             // A raw peer: it completes the handshake, answers pings, and resets the connection at the first data frame.
@@ -242,7 +244,7 @@ namespace ValnoNo.Tests
             s.Call("$created.0.client.onError.addListener", $"[{F("onError")}]");
             s.Call("$created.0.client.connect", $"[{F("connected")}]");
 
-            s.Host.Call(s.Frame, "$created.0.client.send", $"[\"{new string('x', 4000000)}\"]");
+            s.Host.Call(s.Frame, "$created.0.client.send", $"[\"{new string('x', 12000000)}\"]");
             Assert.True(peer.Wait(5000));
             Assert.Equal("A send has been interrupted.", (string)Arg(Until(s, "callback onError "), "onError")["message"]);
         }
